@@ -1,0 +1,12 @@
+namespace TeltaTro.MelsaNex.Controls
+{
+    public enum Order
+    {
+        Default,
+        Ascending,
+        Descending,
+        LabelAscending,
+        LabelDescending,
+        Custom
+    }
+}

@@ -152,7 +152,7 @@ namespace TeltaTro.MelsaNex.Controls
 		/// CanSnapToVertGuideline
 		/// </summary>
 		/// <param name="o"></param>
-		private bool CanSnapToVertGuideline(object o)
+		public bool CanSnapToVertGuideline(object o)
 		{
 			bool canExecute = false;
 			if (SelectedItems.Count > 0 && _guidelines.HasVerticalGuidelines && GuidelinesAreVisible)
@@ -182,7 +182,7 @@ namespace TeltaTro.MelsaNex.Controls
 		/// CanSnapToHorizGuideline
 		/// </summary>
 		/// <param name="o"></param>
-		private bool CanSnapToHorizGuideline(object o)
+		public bool CanSnapToHorizGuideline(object o)
 		{
 			bool canExecute = false;
 			if (SelectedItems.Count > 0 && _guidelines.HasHorizontalGuidelines && GuidelinesAreVisible)
@@ -259,7 +259,7 @@ namespace TeltaTro.MelsaNex.Controls
 		/// <summary>
 		/// Adds a horizontal guide line in the center of the canvas (cut and add).
 		/// </summary>
-		public ICommand AddHoritontalGuideLineCommand
+		public ICommand AddHorizontalGuideLineCommand
 		{
 			get
 			{
@@ -717,6 +717,20 @@ namespace TeltaTro.MelsaNex.Controls
 			{
 				return _grid.Increment;
 			}
+			set
+			{
+				OnGridSizeChanged(value);
+			}
+		}
+		/// <summary>
+		/// Whether the grid is shown.
+		/// </summary>
+		public bool GridDisplay
+		{
+			get
+			{
+				return _grid.Display;
+			}
 		}
 		/// <summary>
 		/// Sets GridSnapEnabled.
@@ -1142,13 +1156,25 @@ namespace TeltaTro.MelsaNex.Controls
 			item.FreeMemory();
 		}
 
+		/// <summary>
+		/// Removes every designer item, freeing each legend, and every guideline.
+		/// </summary>
+		public void Dispose()
+		{
+			foreach (DesignerItem item in Children.OfType<DesignerItem>().ToList())
+			{
+				RemoveDesignerItem(item);
+			}
+			RemoveAllGuideLines(null);
+		}
+
 		public void RemoveDesignerItemFromSelection(DesignerItem item)
 		{
 			((DesignerItem)item).IsSelected = false;
 			SelectedItems.Remove((ISelectable)item);
 		}
 
-		public bool AddDesignerItem(DesignerItem newItem, Point position, bool bSelect)
+		public bool AddDesignerItem(DesignerItem newItem, Point position, bool bSelect = false)
 		{
 			if (newItem != null)
 			{
@@ -1227,6 +1253,21 @@ namespace TeltaTro.MelsaNex.Controls
 				}
 			}
 			return selectedItemMoved;
+		}
+
+		/// <summary>
+		/// Moves the selection by the arrow keys held now, one grid step while Ctrl is held.
+		/// Returns false when no arrow key is down.
+		/// </summary>
+		public bool MoveSelectedDesignerItems()
+		{
+			bool left = Keyboard.IsKeyDown(Key.Left);
+			bool right = Keyboard.IsKeyDown(Key.Right);
+			bool up = Keyboard.IsKeyDown(Key.Up);
+			bool down = Keyboard.IsKeyDown(Key.Down);
+			if (!left && !right && !up && !down)
+				return false;
+			return MoveSelectedDesignerItems((right ? 1 : 0) - (left ? 1 : 0), (down ? 1 : 0) - (up ? 1 : 0), InputUtility.IsCtrlPressed);
 		}
 
 

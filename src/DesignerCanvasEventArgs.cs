@@ -8,12 +8,17 @@ namespace TeltaTro.MelsaNex.Controls
         Any,
         DesignerItemMoved,
         DesignerItemResized,
-        DesignerItemHeightChanging
+        DesignerItemHeightChanging,
+        ModifiedThruUserInteraction,
+        ContainerSizeChanged,
+        ColumnsNumberChanged,
+        NumberOfItemsChanged,
+        GridSettingsChanged
     }
 
     public delegate void DesignerCanvasRoutedEventHandler(object sender, DesignerCanvasEventArgs e);
 
-    public class DesignerCanvasEventArgs : EventArgs
+    public partial class DesignerCanvasEventArgs : RoutedEventArgs
     {
         /// <summary>
         /// Nullable old/new pairs let one args type serve every event type. A value that is not

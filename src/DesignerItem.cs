@@ -11,10 +11,8 @@ namespace TeltaTro.MelsaNex.Controls
     /// Routed event arguments that say which kind of designer change happened. The parameterless
     /// and source-only constructors set EventType to Any.
     /// </summary>
-    public class DesignerCanvasEventArgs : RoutedEventArgs
+    public partial class DesignerCanvasEventArgs : RoutedEventArgs
     {
-        public DesignerCanvasEventType EventType { get; set; }
-
         public DesignerCanvasEventArgs()
         {
             EventType = DesignerCanvasEventType.Any;
@@ -138,6 +136,16 @@ namespace TeltaTro.MelsaNex.Controls
         public static void SetDragThumbTemplate(UIElement element, ControlTemplate value)
         {
             element.SetValue(DragThumbTemplateProperty, value);
+        }
+
+        public void SetContainerHeight(double height)
+        {
+            this.Height = height;
+        }
+
+        public void SetContainerWidth(double width)
+        {
+            this.Width = width;
         }
 
         /// <summary>

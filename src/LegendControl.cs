@@ -690,7 +690,7 @@ namespace TeltaTro.MelsaNex.Controls
             // undisposed.
             foreach (var row in LegendRows)
             {
-                ((LabelRow)row).Dispose();
+                row.Dispose();
             }
             LegendRows.Clear();
         }
@@ -703,7 +703,7 @@ namespace TeltaTro.MelsaNex.Controls
             // ToList takes a snapshot, so the collection is not changed while it is being
             // enumerated. The Remove call sits inside the second Where, so only rows that were
             // actually removed get disposed.
-            foreach (LabelRow row in LegendRows.Where(legendRowVm => !legendRowVm.Tag).ToList().Where(legendRowVm => LegendRows.Remove(legendRowVm)))
+            foreach (LegendRowVm row in LegendRows.Where(legendRowVm => !legendRowVm.Tag).ToList().Where(legendRowVm => LegendRows.Remove(legendRowVm)))
             {
                 row.Dispose();
             }
@@ -1105,7 +1105,7 @@ namespace TeltaTro.MelsaNex.Controls
         /// <summary>
         /// Cleanup of memory
         /// </summary>
-        private void FreeMemory()
+        internal void FreeMemory()
         {
             RemoveAllRows();
         }

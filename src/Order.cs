@@ -2,11 +2,11 @@ namespace TeltaTro.MelsaNex.Controls
 {
     public enum Order
     {
-        Default,
-        Ascending,
-        Descending,
+        DefaultOrder,
+        CountAscending,
+        CountDescending,
         LabelAscending,
         LabelDescending,
-        Custom
+        CustomerDefined
     }
 }

@@ -443,6 +443,8 @@ namespace TeltaTro.MelsaNex.Controls
 		{
 			DesignerCanvasEventArgs args = new DesignerCanvasEventArgs(DesignerCanvas.DesignerCanvasChangedEvent, e.Source, e.EventType);
 			this.RaiseEvent(args);
+			// The items raise only their own changes, which come from the user.
+			RaiseDesignerCanvasChangedEvent(DesignerCanvasEventType.ModifiedThruUserInteraction);
 		}
 
 		public event DesignerCanvasRoutedEventHandler DesignerCanvasChanged
@@ -612,6 +614,7 @@ namespace TeltaTro.MelsaNex.Controls
 						SetTop(newItem, Math.Max(0, position.Y));
 					}
 					this.Children.Add(newItem);
+					RaiseDesignerCanvasChangedEvent(DesignerCanvasEventType.NumberOfItemsChanged);
 
 					foreach (ISelectable item in this.SelectedItems)
 					{
@@ -768,7 +771,7 @@ namespace TeltaTro.MelsaNex.Controls
 			// The guideline snap distance follows the grid size, so it must be recomputed after
 			// every increment change.
 			UpdateGuidelineSnapDistance();
-
+			RaiseDesignerCanvasChangedEvent(DesignerCanvasEventType.GridSettingsChanged);
 		}
 		/// <summary>
 		/// Sets the gridline color.
@@ -834,6 +837,7 @@ namespace TeltaTro.MelsaNex.Controls
 				this._grid.SnapEnabled = (bool)snap;
 			}
 			this.Background = show ? this._grid.GridLinesBrush : System.Windows.SystemColors.WindowBrush;
+			RaiseDesignerCanvasChangedEvent(DesignerCanvasEventType.GridSettingsChanged);
 		}
 
 		#endregion
@@ -1153,6 +1157,7 @@ namespace TeltaTro.MelsaNex.Controls
 			item.DesignerItemChanged -= new TeltaTro.MelsaNex.Controls.DesignerCanvasRoutedEventHandler(OnDesignerItemChanged);
 			RemoveDesignerItemFromSelection(item);
 			Children.Remove((DesignerItem)item);
+			RaiseDesignerCanvasChangedEvent(DesignerCanvasEventType.NumberOfItemsChanged);
 			item.FreeMemory();
 		}
 
@@ -1184,6 +1189,7 @@ namespace TeltaTro.MelsaNex.Controls
 				// Item changes are re-raised as the canvas's own DesignerCanvasChanged event.
 				newItem.DesignerItemChanged += new TeltaTro.MelsaNex.Controls.DesignerCanvasRoutedEventHandler(OnDesignerItemChanged);
 				Children.Add(newItem);
+				RaiseDesignerCanvasChangedEvent(DesignerCanvasEventType.NumberOfItemsChanged);
 
 				if (bSelect)
 				{

@@ -252,6 +252,18 @@ namespace TeltaTro.MelsaNex.Controls
             // reported on the next mouse up.
             _didResize = false;
             this.RaiseDesignerItemChangedEvent(DesignerCanvasEventType.DesignerItemResized);
+
+            // The handler re-flows a legend's columns for the new size; a changed column count is
+            // reported once that re-flow has been laid out.
+            var legend = Content as LegendControl;
+            int columnsNumber = legend?.ColumnsNumber ?? 0;
+            this.RaiseDesignerItemChangedEvent(DesignerCanvasEventType.ContainerSizeChanged);
+            if (legend != null)
+            {
+                legend.UpdateLayout();
+                if (legend.ColumnsNumber != columnsNumber)
+                    this.RaiseDesignerItemChangedEvent(DesignerCanvasEventType.ColumnsNumberChanged);
+            }
         }
 
         /// <summary>

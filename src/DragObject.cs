@@ -7,7 +7,7 @@ namespace TeltaTro.MelsaNex.Controls
     /// Holds a dragged item as XAML text and an optional size; DesiredSize is null when no size is
     /// given.
     /// </summary>
-    internal class DragObject
+    public class DragObject
     {
         public String Xaml { get; set; }
 

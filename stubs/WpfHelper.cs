@@ -60,19 +60,19 @@ namespace TeltaTro.MelsaNex.Base
         /// </summary>
         public static double GetWpfDeviceIndPixel => WpfUnitsPerInch;
 
+        // The system DPI does not change while the process runs, so it is read once.
+        private static readonly Lazy<double> _pixelsPerDip = new Lazy<double>(() =>
+        {
+            using (var graphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
+            {
+                return graphics.DpiX / WpfUnitsPerInch;
+            }
+        });
+
         /// <summary>
         /// The system's pixels per WPF unit.
         /// </summary>
-        public static double PixelsPerDensityIndependentPixel
-        {
-            get
-            {
-                using (var graphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
-                {
-                    return graphics.DpiX / WpfUnitsPerInch;
-                }
-            }
-        }
+        public static double PixelsPerDensityIndependentPixel => _pixelsPerDip.Value;
 
         public static void GetDpiScaleFactors(Visual visual, out double dpiDx, out double dpiDy)
         {

@@ -30,6 +30,7 @@ namespace TeltaTro.MelsaNex.Controls
 		public DesignerCanvas()
 		{
 			this.AllowDrop = true;
+			this.Focusable = true;
 			// Sets the guideline snap distance from the initial 20-unit grid, giving 10.
 			UpdateGuidelineSnapDistance();
 		}
@@ -613,6 +614,7 @@ namespace TeltaTro.MelsaNex.Controls
 						SetLeft(newItem, Math.Max(0, position.X));
 						SetTop(newItem, Math.Max(0, position.Y));
 					}
+					newItem.DesignerItemChanged += new TeltaTro.MelsaNex.Controls.DesignerCanvasRoutedEventHandler(OnDesignerItemChanged);
 					this.Children.Add(newItem);
 					RaiseDesignerCanvasChangedEvent(DesignerCanvasEventType.NumberOfItemsChanged);
 
@@ -1273,7 +1275,10 @@ namespace TeltaTro.MelsaNex.Controls
 			bool down = Keyboard.IsKeyDown(Key.Down);
 			if (!left && !right && !up && !down)
 				return false;
-			return MoveSelectedDesignerItems((right ? 1 : 0) - (left ? 1 : 0), (down ? 1 : 0) - (up ? 1 : 0), InputUtility.IsCtrlPressed);
+			bool moved = MoveSelectedDesignerItems((right ? 1 : 0) - (left ? 1 : 0), (down ? 1 : 0) - (up ? 1 : 0), InputUtility.IsCtrlPressed);
+			if (moved)
+				RaiseDesignerCanvasChangedEvent(DesignerCanvasEventType.ModifiedThruUserInteraction);
+			return moved;
 		}
 
 

@@ -108,6 +108,12 @@ namespace TeltaTro.MelsaNex.Controls
         /// </summary>
         bool _didResize;
 
+        /// <summary>
+        /// A legend's column count at the last press, compared with the count after the re-flow on
+        /// mouse up.
+        /// </summary>
+        int _columnsNumberAtPress;
+
         public DesignerItem()
         {
             this.Loaded += this.DesignerItemLoaded;
@@ -203,6 +209,9 @@ namespace TeltaTro.MelsaNex.Controls
                 }
             }
 
+            // the column count before any resize this press begins
+            _columnsNumberAtPress = (Content as LegendControl)?.ColumnsNumber ?? 0;
+
             // start height change tracking
             if (e.LeftButton == MouseButtonState.Pressed &&
                 this.IsSelected)
@@ -253,15 +262,14 @@ namespace TeltaTro.MelsaNex.Controls
             _didResize = false;
             this.RaiseDesignerItemChangedEvent(DesignerCanvasEventType.DesignerItemResized);
 
-            // The handler re-flows a legend's columns for the new size; a changed column count is
-            // reported once that re-flow has been laid out.
+            // The handler re-flows a legend's columns for the new size; a column count changed
+            // since the press is reported once that re-flow has been laid out.
             var legend = Content as LegendControl;
-            int columnsNumber = legend?.ColumnsNumber ?? 0;
             this.RaiseDesignerItemChangedEvent(DesignerCanvasEventType.ContainerSizeChanged);
             if (legend != null)
             {
                 legend.UpdateLayout();
-                if (legend.ColumnsNumber != columnsNumber)
+                if (legend.ColumnsNumber != _columnsNumberAtPress)
                     this.RaiseDesignerItemChangedEvent(DesignerCanvasEventType.ColumnsNumberChanged);
             }
         }

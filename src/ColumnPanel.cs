@@ -29,6 +29,21 @@ namespace TeltaTro.MelsaNex.Controls
         // The index of each column's first child and each column's width, from the last measure.
         private readonly List<int> _columnStarts = new List<int>();
         private readonly List<double> _columnWidths = new List<double>();
+        // The panel's offset in its frame that the last best-fit measure used.
+        private double _offsetInFrame;
+
+        public ColumnPanel()
+        {
+            // The offset reads 0 until the frame is first arranged, so measure again once the
+            // offset is known or has changed.
+            LayoutUpdated += (sender, e) =>
+            {
+                var designerItem = MiVisualTreeHelper.FindParent<DesignerItem>(this);
+                if (_arrangement == ColumnArrangement.BestFit && designerItem != null &&
+                    TranslatePoint(new Point(), designerItem).Y != _offsetInFrame)
+                    InvalidateMeasure();
+            };
+        }
 
         public double LabelMaxWidth
         {
@@ -73,9 +88,10 @@ namespace TeltaTro.MelsaNex.Controls
         private double HeightForRows()
         {
             var designerItem = MiVisualTreeHelper.FindParent<DesignerItem>(this);
-            if (designerItem == null || double.IsNaN(designerItem.Height))
+            if (designerItem == null)
                 return double.PositiveInfinity;
-            return designerItem.Height - TranslatePoint(new Point(), designerItem).Y;
+            _offsetInFrame = TranslatePoint(new Point(), designerItem).Y;
+            return double.IsNaN(designerItem.Height) ? double.PositiveInfinity : designerItem.Height - _offsetInFrame;
         }
 
         protected override Size MeasureOverride(Size availableSize)

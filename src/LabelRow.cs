@@ -288,6 +288,7 @@ namespace TeltaTro.MelsaNex.Controls
 
 		        _swatchDrawing = v;
 		        NotifyPropertyChanged("SwatchDrawing");
+		        NotifyPropertyChanged("DisplayAsDrawing");
 		    }
         }
 

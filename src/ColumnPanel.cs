@@ -38,9 +38,10 @@ namespace TeltaTro.MelsaNex.Controls
             // offset is known or has changed.
             LayoutUpdated += (sender, e) =>
             {
+                if (_arrangement != ColumnArrangement.BestFit)
+                    return;
                 var designerItem = MiVisualTreeHelper.FindParent<DesignerItem>(this);
-                if (_arrangement == ColumnArrangement.BestFit && designerItem != null &&
-                    TranslatePoint(new Point(), designerItem).Y != _offsetInFrame)
+                if (designerItem != null && TranslatePoint(new Point(), designerItem).Y != _offsetInFrame)
                     InvalidateMeasure();
             };
         }

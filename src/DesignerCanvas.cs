@@ -394,14 +394,15 @@ namespace TeltaTro.MelsaNex.Controls
 				AdornerLayer aLayer = AdornerLayer.GetAdornerLayer(this);
 				if (aLayer != null)
 				{
-					// This removes every adorner on the canvas, not only guidelines, before the
-					// set is cleared.
+					// Only guideline adorners are removed, as ShowHideGuideLines filters them,
+					// before the set is cleared.
 					Adorner[] ads = aLayer.GetAdorners(this);
 					if (ads != null)
 					{
 						foreach (Adorner ad in ads)
 						{
-							aLayer.Remove(ad);
+							if (ad is GuidelineAdorner)
+								aLayer.Remove(ad);
 						}
 					}
 					this._guidelines.ClearAllGuidelines();

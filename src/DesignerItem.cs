@@ -302,7 +302,9 @@ namespace TeltaTro.MelsaNex.Controls
                             }
 
                             // DesignerItemMoved events come only through this handler, so they
-                            // need a PART_DragThumb in the template.
+                            // need a PART_DragThumb in the template. Loaded fires again after a
+                            // re-add, so the handler is detached before it is attached.
+                            thumb.DragCompleted -= this.OnDragThumbCompleted;
                             thumb.DragCompleted += this.OnDragThumbCompleted;
                         }
                     }

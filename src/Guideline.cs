@@ -12,6 +12,9 @@ namespace TeltaTro.MelsaNex.Controls
         private Point _pointStart = new Point(0, 0);
         private readonly GuidelineOrientation _orientation = GuidelineOrientation.Vertical;
         private readonly Line _geometry = new Line();
+        // Far past any canvas, yet still finite once rendering converts it to single precision
+        // and a zoom scales it.
+        private const double LineExtent = 100000.0;
 
         public Guideline(Point start, GuidelineOrientation orientation)
         {
@@ -42,15 +45,15 @@ namespace TeltaTro.MelsaNex.Controls
                 _geometry.X1 = _pointStart.X;
                 _geometry.Y1 = 0;
                 _geometry.X2 = _pointStart.X;
-                // The line runs to double.MaxValue instead of a canvas size, so it covers any
-                // canvas without tracking resizes.
-                _geometry.Y2 = double.MaxValue;
+                // The line runs to LineExtent instead of a canvas size, so it covers any canvas
+                // without tracking resizes.
+                _geometry.Y2 = LineExtent;
             }
             else
             {
                 _geometry.X1 = 0;
                 _geometry.Y1 = _pointStart.Y;
-                _geometry.X2 = double.MaxValue;
+                _geometry.X2 = LineExtent;
                 _geometry.Y2 = _pointStart.Y;
             }
         }

@@ -58,7 +58,7 @@ namespace TeltaTro.MelsaNex.Controls
             _penTransparent = new Pen(brushTransparent, _pen.Thickness * 5);
 
             // The canvas size sets the line's end point, so the line is rebuilt whenever the
-            // canvas resizes.
+            // canvas resizes, until the line is removed through its context menu.
             _designerCanvas.SizeChanged += this.DesignerCanvasSizeChanged;
 
             // Prepare helper ruler
@@ -489,6 +489,7 @@ namespace TeltaTro.MelsaNex.Controls
             // adorner.
             this.Visibility = Visibility.Hidden;
             _designerCanvas.RemoveGuideLineCommand.Execute(this);
+            _designerCanvas.SizeChanged -= this.DesignerCanvasSizeChanged;
 
             this.ContextMenu.IsOpen = false;
             this.Focus();

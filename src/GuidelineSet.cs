@@ -344,10 +344,12 @@ namespace TeltaTro.MelsaNex.Controls
         {
             if (this.HasHorizontalGuidelines)
             {
+                _horizontalGuidelines.ForEach(g => g.PropertyChanged -= GuidelineReferencePositionChanged);
                 _horizontalGuidelines.Clear();
             }
             if (this.HasVerticalGuidelines)
             {
+                _verticalGuidelines.ForEach(g => g.PropertyChanged -= GuidelineReferencePositionChanged);
                 _verticalGuidelines.Clear();
             }
         }

@@ -732,7 +732,7 @@ namespace TeltaTro.MelsaNex.Controls
             }
             if (size <= 0)
             {
-                size = WpfHelper.PointsToWpfPixels(FallbackFontSize);
+                size = FallbackFontSize;
             }
             if (textBlock != null)
             {
@@ -847,7 +847,7 @@ namespace TeltaTro.MelsaNex.Controls
             }
             if (size <= 0)
             {
-                size = WpfHelper.PointsToWpfPixels(FallbackFontSize);
+                size = FallbackFontSize;
             }
 
             // The && chain stops at the first missing label block, so later blocks keep their old

@@ -353,10 +353,8 @@ namespace TeltaTro.MelsaNex.Controls
             if(NeedToAutoArrange && AllChildrenFinishedLoading)
             {
                 NeedToAutoArrange = false;
-                // The stored start index is read as a position among legend frames only and is
-                // turned into a canvas child index. It becomes -1 when there is no legend at that
-                // position.
-                AutoArrangeStartIndex = GetCorrectLegendUIIndex(AutoArrangeStartIndex);
+                // The stored start index is a canvas child index, as on the direct path of
+                // AutoArrange, so title frames before the first legend are arranged too.
                 DoAutoArrange(AutoArrangeVerticalLayout, AutoArrangeStartIndex);
             }
             // Every time a legend finishes loading, the Refresh toolbar items are pinned so they
@@ -502,8 +500,7 @@ namespace TeltaTro.MelsaNex.Controls
             if (AllChildrenFinishedLoading)
             {
                 NeedToAutoArrange = false;
-                // On this path startIndex is used directly as a canvas child index. The deferred
-                // path treats it as a legend position instead.
+                // startIndex is a canvas child index, here and on the deferred path.
                 DoAutoArrange(bVerticalLayout, startIndex);
             }
             else

@@ -136,15 +136,15 @@ namespace TeltaTro.MelsaNex.Controls
         // Return the client x-coordinate of the left edge of tile x.
         public double TileXToClient(double x)
         {
-            // The tile index is clipped against Origin.X before scaling. With increment 10, tile 3
-            // gives 30.
-            return ClipX(x) * _increment;
+            // The scaled edge is clipped against Origin.X, like the coordinates TileX takes. With
+            // increment 10, tile 3 gives 30.
+            return ClipX(x * _increment);
         }
 
         // Return the client y-coordinate of the top edge of tile y.
         public double TileYToClient(double y)
         {
-            return ClipY(y) * _increment;
+            return ClipY(y * _increment);
         }
 
         // Adjust a client x,y coordinate to be aligned with the origin of the

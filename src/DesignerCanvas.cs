@@ -23,7 +23,7 @@ namespace TeltaTro.MelsaNex.Controls
 	public class DesignerCanvas : Canvas
 	{
 		public static readonly RoutedEvent DesignerCanvasChangedEvent = EventManager.RegisterRoutedEvent("DesignerCanvasChanged",
-			RoutingStrategy.Bubble, typeof(TeltaTro.MelsaNex.Controls.DesignerCanvasRoutedEventHandler), typeof(DesignerCanvas));
+			RoutingStrategy.Bubble, typeof(DesignerCanvasRoutedEventHandler), typeof(DesignerCanvas));
 
 		#region Constructors
 
@@ -615,7 +615,7 @@ namespace TeltaTro.MelsaNex.Controls
 						SetLeft(newItem, Math.Max(0, position.X));
 						SetTop(newItem, Math.Max(0, position.Y));
 					}
-					newItem.DesignerItemChanged += new TeltaTro.MelsaNex.Controls.DesignerCanvasRoutedEventHandler(OnDesignerItemChanged);
+					newItem.DesignerItemChanged += OnDesignerItemChanged;
 					this.Children.Add(newItem);
 					RaiseDesignerCanvasChangedEvent(DesignerCanvasEventType.NumberOfItemsChanged);
 
@@ -1157,9 +1157,9 @@ namespace TeltaTro.MelsaNex.Controls
 			// Unsubscribes first so that deselecting and removing the item raise no canvas changes
 			// through it. FreeMemory runs last, after the item has left both the selection and the
 			// children.
-			item.DesignerItemChanged -= new TeltaTro.MelsaNex.Controls.DesignerCanvasRoutedEventHandler(OnDesignerItemChanged);
+			item.DesignerItemChanged -= OnDesignerItemChanged;
 			RemoveDesignerItemFromSelection(item);
-			Children.Remove((DesignerItem)item);
+			Children.Remove(item);
 			RaiseDesignerCanvasChangedEvent(DesignerCanvasEventType.NumberOfItemsChanged);
 			item.FreeMemory();
 		}
@@ -1178,8 +1178,8 @@ namespace TeltaTro.MelsaNex.Controls
 
 		public void RemoveDesignerItemFromSelection(DesignerItem item)
 		{
-			((DesignerItem)item).IsSelected = false;
-			SelectedItems.Remove((ISelectable)item);
+			item.IsSelected = false;
+			SelectedItems.Remove(item);
 		}
 
 		public bool AddDesignerItem(DesignerItem newItem, Point position, bool bSelect = false)
@@ -1190,7 +1190,7 @@ namespace TeltaTro.MelsaNex.Controls
 				SetLeft(newItem, Math.Max(0, position.X));
 				SetTop(newItem, Math.Max(0, position.Y));
 				// Item changes are re-raised as the canvas's own DesignerCanvasChanged event.
-				newItem.DesignerItemChanged += new TeltaTro.MelsaNex.Controls.DesignerCanvasRoutedEventHandler(OnDesignerItemChanged);
+				newItem.DesignerItemChanged += OnDesignerItemChanged;
 				Children.Add(newItem);
 				RaiseDesignerCanvasChangedEvent(DesignerCanvasEventType.NumberOfItemsChanged);
 

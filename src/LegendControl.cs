@@ -1036,12 +1036,12 @@ namespace TeltaTro.MelsaNex.Controls
         public Int32 GetRowDisplayIndex(int rowIndex, bool useDefaultOrdering)
         {
             // An index out of range, or one that cannot be positioned in the view, gives -1.
-            return GetRow(rowIndex, useDefaultOrdering)?.DisplayIndex ?? (-1);
+            return GetRow(rowIndex, useDefaultOrdering)?.DisplayIndex ?? -1;
         }
 
         public Int32 GetRowOriginalIndex(int rowIndex, bool useDefaultOrdering)
         {
-            return GetRow(rowIndex, useDefaultOrdering)?.OriginalIndex ?? (-1);
+            return GetRow(rowIndex, useDefaultOrdering)?.OriginalIndex ?? -1;
         }
 
         public bool SetRowText(int rowIndex, string text)
@@ -1083,7 +1083,7 @@ namespace TeltaTro.MelsaNex.Controls
         public int GetRowStyleType(int rowIndex, bool useDefaultOrdering)
         {
             // An index that resolves to no LegendRowVm gives -1.
-            return GetRow(rowIndex, useDefaultOrdering) is LegendRowVm legendRowVm ? legendRowVm.StyleType : (-1);
+            return GetRow(rowIndex, useDefaultOrdering) is LegendRowVm legendRowVm ? legendRowVm.StyleType : -1;
         }
 
         public long? GetRowUseCount(int rowIndex, bool useDefaultOrdering)

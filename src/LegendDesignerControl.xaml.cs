@@ -263,7 +263,7 @@ namespace TeltaTro.MelsaNex.Controls
                     // The subscription is made before the item is added to the canvas so that the
                     // Loaded event raised by the insertion is counted toward
                     // AllChildrenFinishedLoading.
-                    legendControl._itemsPanel.Loaded += new System.Windows.RoutedEventHandler(LegendControlFinishedLoading);
+                    legendControl._itemsPanel.Loaded += LegendControlFinishedLoading;
                     // A requested size of zero or less means no fixed size, and the container
                     // keeps its natural size.
                     if (legendControl.ContainerHeightRequested > 0)
@@ -845,11 +845,11 @@ namespace TeltaTro.MelsaNex.Controls
             {
                 return;
             }
-            if(FramePropertiesCommand.CanExecute((object)null))
+            if(FramePropertiesCommand.CanExecute(null))
             {
                 // The controller is passed as the parameter, and FrameProperties(object) does
                 // nothing unless it receives an ILegendDesignerController.
-                FramePropertiesCommand.Execute((object)this.Controller);
+                FramePropertiesCommand.Execute(Controller);
             }
         }
 
@@ -1040,7 +1040,7 @@ namespace TeltaTro.MelsaNex.Controls
         {
             get
             {
-                return (_designerCanvas != null) && FramePropertiesCommand.CanExecute((object)null);
+                return (_designerCanvas != null) && FramePropertiesCommand.CanExecute(null);
             }
         }
 

@@ -266,7 +266,7 @@ namespace TeltaTro.MelsaNex.Controls
 			{
 				if (addHorizontalGuideLine == null)
 					addHorizontalGuideLine = new RelayCommand(param => this.AddStdHorizontalGuideLine(param),
-						param => this.CanExecuteHroizontalMode(param));
+						param => this.CanExecuteHorizontalMode(param));
 				return addHorizontalGuideLine;
 			}
 		}
@@ -360,7 +360,7 @@ namespace TeltaTro.MelsaNex.Controls
 			// Hiding the guidelines also turns off guideline snapping.
 			this.GuidelineSet.SnapToGuidelineOn = show;
 		}
-		private bool CanExecuteHroizontalMode(object o)
+		private bool CanExecuteHorizontalMode(object o)
 		{
 			if (this.GuidelinesAreVisible)
 				return true;

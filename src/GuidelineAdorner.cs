@@ -319,7 +319,7 @@ namespace TeltaTro.MelsaNex.Controls
             string rightValue = "";
 
             // Size order depends on ruler orientation - actually if user wants to vertical ruler, than from the mouse to line distance in horizontaly, etc.
-            double sizeHeigth = _designerCanvas.RenderSize.Height;
+            double sizeHeight = _designerCanvas.RenderSize.Height;
             double sizeWidth = _designerCanvas.RenderSize.Width;
             
             DependencyObject parentPanelValue = VisualTreeHelper.GetParent(_designerCanvas);
@@ -336,11 +336,11 @@ namespace TeltaTro.MelsaNex.Controls
                     // This is the lower edge of the visible part in canvas coordinates. Example:
                     // height 1000, ScrollableHeight 400 and offset 100 give 700, and
                     // targetSizeVert then comes to 100, the top of the view.
-                    sizeHeigth = _designerCanvas.RenderSize.Height -
+                    sizeHeight = _designerCanvas.RenderSize.Height -
                                                 (parent.ScrollOwner.ScrollableHeight - parent.ScrollOwner.VerticalOffset);
 
                     targetSizeVert = parent.ScrollOwner.ScrollableHeight -
-                                     (_designerCanvas.RenderSize.Height - sizeHeigth);
+                                     (_designerCanvas.RenderSize.Height - sizeHeight);
                 }
                 if (parent.CanHorizontallyScroll)
                 {
@@ -376,9 +376,9 @@ namespace TeltaTro.MelsaNex.Controls
 
             // These visible-area clamps run after the canvas clamps above and override them. The 5
             // to 10 px offsets keep the ruler and text off the edge.
-            if (mousePoint.Y > sizeHeigth)
+            if (mousePoint.Y > sizeHeight)
             {
-                yPosDist = sizeHeigth - 8;
+                yPosDist = sizeHeight - 8;
             }
             if (mousePoint.Y < targetSizeVert)
             {
@@ -447,13 +447,13 @@ namespace TeltaTro.MelsaNex.Controls
                 }
 
                 ptTextPosEnd.X = xPosDist - 15;
-                if (mousePoint.Y > sizeHeigth) // If panning is over and ruler should be draw at the last visible position
+                if (mousePoint.Y > sizeHeight) // If panning is over and ruler should be draw at the last visible position
                 {
-                    ptTextPosEnd.Y = sizeHeigth - 8;
+                    ptTextPosEnd.Y = sizeHeight - 8;
                 }
                 else
                 {
-                    ptTextPosEnd.Y = (sizeHeigth - endPoint.Y) / 2 + endPoint.Y;
+                    ptTextPosEnd.Y = (sizeHeight - endPoint.Y) / 2 + endPoint.Y;
                 }
             }
             // RenderOpen replaces the previous drawing of the visual on each call.

@@ -42,7 +42,7 @@ namespace TeltaTro.MelsaNex.Controls
         public RangeLegendRowVm(int origIndex, String rangeFrom, int count, bool isVisible) : base(origIndex, rangeFrom, isVisible)
         {
             Count = count;
-            SpitRangeString(rangeFrom);
+            SplitRangeString(rangeFrom);
         }
 
         public RangeLegendRowVm(int origIndex, String rangeFrom, String rangeTo, String rangeLabel, bool isVisible)
@@ -229,7 +229,7 @@ namespace TeltaTro.MelsaNex.Controls
         /// the middle word as ToColumn, replacing the localized text. Two words set From and To but
         /// leave ToColumn null. A blank string leaves every field null.
         /// </summary>
-        private void SpitRangeString(string rangeString)
+        private void SplitRangeString(string rangeString)
         {
             if (rangeString == null)
                 return;
